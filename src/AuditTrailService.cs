@@ -208,7 +208,7 @@ namespace NationalInstruments.Skyline.AuditTrail
             {
                 // Deleting zero records, for example an unknown id, is reported as an error
                 // instead of as success.
-                error = _auditRecordCollection.DeleteOne(Builders<AuditRecord>.Filter.Eq("_id", request.Id)).DeletedCount != 1
+                error = _auditRecordCollection.DeleteOne(Builders<AuditRecord>.Filter.Eq("Id", request.Id)).DeletedCount != 1
                     ? new Error(ErrorCodes.DatabaseEntryCannotBeDeleted)
                     : null;
             }
@@ -397,7 +397,7 @@ namespace NationalInstruments.Skyline.AuditTrail
                 string prevDescription = auditTypeRecord.Description;
                 auditTypeRecord.Description = request.Entry.Description;
                 // The record is replaced by its _id, so the existing Id is kept.
-                _auditRecordTypeCollection.ReplaceOne(Builders<AuditTypeRecord>.Filter.Eq("_id", auditTypeRecord.Id), auditTypeRecord);
+                _auditRecordTypeCollection.ReplaceOne(Builders<AuditTypeRecord>.Filter.Eq("Id", auditTypeRecord.Id), auditTypeRecord);
                 TraceLogger.Log(_tracePointInfo, string.Format("Updated record type: id={0}, name={1}, description={2} previously={3}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description, prevDescription));
             }
 
@@ -411,7 +411,7 @@ namespace NationalInstruments.Skyline.AuditTrail
 
             TraceLogger.Log(_tracePointInfo, string.Format("Received AUDIT_RECORD_TYPE_DELETE (Id='{0}')", request.Id));
 
-            var result = _auditRecordTypeCollection.DeleteOne(Builders<AuditTypeRecord>.Filter.Eq("_id", request.Id));
+            var result = _auditRecordTypeCollection.DeleteOne(Builders<AuditTypeRecord>.Filter.Eq("Id", request.Id));
 
             // An unknown id deletes nothing and is reported as an error.
             if (result.DeletedCount != 1)
