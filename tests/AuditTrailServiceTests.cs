@@ -157,8 +157,9 @@ namespace NationalInstruments.Skyline.AuditTrail.Tests
         {
             Start();
             Add(Entry(timestamp: DaysAgo(2)), Entry(timestamp: DaysAgo(1)), Entry(timestamp: DaysAgo(3)));
-            var response = Query(new AuditQueryParameters { OrderBy = "timestamp" }, skip: 1, take: 1);
-            Assert.Equal((DaysAgo(2), 3), (Assert.Single(response.Entries).Timestamp, response.TotalCount));
+            var response = Query(new AuditQueryParameters { OrderBy = "timestamp" }, skip: 1, take: 2);
+            Assert.Equal(new[] { DaysAgo(2), DaysAgo(1) }, response.Entries.Select(e => e.Timestamp));
+            Assert.Equal(3, response.TotalCount);
             Assert.Equal(-1, Query(count: false).TotalCount);
         }
 
