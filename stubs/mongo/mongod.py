@@ -76,13 +76,13 @@ def hello(doc, connection):
 
 
 OPEN = {'ismaster': hello, 'hello': hello, 'saslstart': sasl_start, 'saslcontinue': sasl_continue,
-        'ping': lambda doc, connection: {}, 'buildinfo': lambda doc, connection: {'version': '6.0.0', 'versionArray': [6, 0, 0, 0]}}
+        'ping': lambda doc, connection: {}, 'endsessions': lambda doc, connection: {}, 'buildinfo': lambda doc, connection: {'version': '6.0.0', 'versionArray': [6, 0, 0, 0]}}
 ON_COLLECTION = {
     'insert': lambda collection, doc: {'n': len(collection.insert_many(doc['documents']).inserted_ids)},
     'find': lambda collection, doc: cursor(doc, list(collection.find(doc.get('filter', {}), sort=list(doc.get('sort', {}).items()) or None,
                                                                      skip=doc.get('skip', 0), limit=doc.get('limit', 0)))),
     'aggregate': lambda collection, doc: cursor(doc, list(collection.aggregate(doc['pipeline']))),
-    'delete': delete, 'update': update, 'createindexes': create_indexes, 'endsessions': lambda collection, doc: {}}
+    'delete': delete, 'update': update, 'createindexes': create_indexes}
 
 
 def handle(request):
@@ -93,8 +93,7 @@ def handle(request):
         elif request.client_port not in logged_in:
             request.command_err(13, 'command %s requires authentication' % request.command_name)
         elif name in ON_COLLECTION:
-            collection = client[doc['$db']][doc[request.command_name]] if isinstance(doc[request.command_name], str) else None
-            request.replies(ON_COLLECTION[name](collection, doc))
+            request.replies(ON_COLLECTION[name](client[doc['$db']][doc[request.command_name]], doc))
         else:
             request.command_err(59, 'no such command: %s' % request.command_name)
     except Exception as error:
