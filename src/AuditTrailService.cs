@@ -222,7 +222,8 @@ namespace NationalInstruments.Skyline.AuditTrail
         }
 
         /// <summary>
-        /// Returns null when skip is negative or when a stored record cannot be deserialized.
+        /// Returns null when skip is negative, when a stored record cannot be deserialized or on a
+        /// database error.
         /// totalCount is -1 when the caller asks for no count and 0 on the early return.
         /// </summary>
         private IEnumerable<AuditEntry> PerformQueryOrderBy(AuditQueryParameters p, int? skip, int? take, bool? calculateTotalCount, out int totalCount)
@@ -293,10 +294,10 @@ namespace NationalInstruments.Skyline.AuditTrail
 
             // handle invalid or missing take values
             take = take ?? MaxTakeCount;
-            // A missing take, a take above 1000 or a negative take all become 1000. A take of 0
-            // passes through unchanged to Limit.
+            // A missing take, a take above 1000, a take of 0 (no limit to Limit) or a negative take
+            // all become 1000.
             take = take > MaxTakeCount ? (int?)MaxTakeCount : take;
-            take = take < 0 ? (int?)MaxTakeCount : take;
+            take = take <= 0 ? (int?)MaxTakeCount : take;
 
             try
             {
@@ -317,13 +318,17 @@ namespace NationalInstruments.Skyline.AuditTrail
                 // The count uses the whole filter and ignores skip and take, so paging UIs can
                 // show the total. A null CalculateFullCount counts by default.
                 totalCount = (calculateTotalCount.GetValueOrDefault(true)) ? (int)collection.CountDocuments() : -1;
-                // The cursor is enumerated lazily. The caller's ToList runs the query, so a
-                // malformed record found there is not caught by the FormatException handler.
-                return collection.Skip(skip ?? 0).Limit(take).ToEnumerable().Cast<AuditEntry>();
+                // The records are read here, so a malformed record is caught by the FormatException
+                // handler.
+                return collection.Skip(skip ?? 0).Limit(take).ToEnumerable().Cast<AuditEntry>().ToList();
             }
             catch (FormatException e)
             {
                 TraceLogger.Error("Malformed database entry: {0}", e);
+            }
+            catch (MongoException e)
+            {
+                TraceLogger.Error(new Error(ErrorCodes.DatabaseError, e.Message));
             }
 
             return null;
@@ -357,8 +362,13 @@ namespace NationalInstruments.Skyline.AuditTrail
         {
             var request = message.ToAuditQueryRequest();
 
-            // When the query returns null, ToList throws here and no response is published.
-            var results = PerformQueryOrderBy(request.Parameters, request.SkipCount, request.TakeCount, request.CalculateFullCount, out var totalCount).ToList();
+            // When the query returns null, an error response is published.
+            var results = PerformQueryOrderBy(request.Parameters, request.SkipCount, request.TakeCount, request.CalculateFullCount, out var totalCount)?.ToList();
+            if (results is null)
+            {
+                PublishGenericResponse(request, request.SkipCount < 0 ? new Error(ErrorCodes.ArgumentIsInvalid, "SkipCount") : new Error(ErrorCodes.DatabaseError));
+                return;
+            }
 
             var response = new AuditQueryResponse(request, results, totalCount);
             PublishResponse(response);
@@ -376,29 +386,39 @@ namespace NationalInstruments.Skyline.AuditTrail
                 return;
             }
 
-            // does an entry with same short name already exist?
-            var auditTypeRecord = _auditRecordTypeCollection.Find(Builders<AuditTypeRecord>.Filter.Eq("ShortName", request.Entry.ShortName)).FirstOrDefault();
-            if (auditTypeRecord is null)
+            try
             {
-                // no, we will create a new one
-                auditTypeRecord = new AuditTypeRecord(request.Entry);
-                _auditRecordTypeCollection.InsertOne(auditTypeRecord);
-                TraceLogger.Log(_tracePointInfo, string.Format("Added record type: id={0}, name={1}, description={2}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description));
+                // does an entry with same short name already exist?
+                var auditTypeRecord = _auditRecordTypeCollection.Find(Builders<AuditTypeRecord>.Filter.Eq("ShortName", request.Entry.ShortName)).FirstOrDefault();
+                if (auditTypeRecord is null)
+                {
+                    // no, we will create a new one
+                    auditTypeRecord = new AuditTypeRecord(request.Entry);
+                    _auditRecordTypeCollection.InsertOne(auditTypeRecord);
+                    TraceLogger.Log(_tracePointInfo, string.Format("Added record type: id={0}, name={1}, description={2}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description));
+                }
+                else if (auditTypeRecord.Description == request.Entry.Description)
+                {
+                    // yes, but entry is identical
+                    TraceLogger.Log(_tracePointInfo, string.Format("Ignored duplicate record type: id={0}, name={1}, description={2}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description));
+                }
+                else
+                {
+                    // yes, but description changed. We will update the entry
+                    // save previous description for logging
+                    string prevDescription = auditTypeRecord.Description;
+                    auditTypeRecord.Description = request.Entry.Description;
+                    // The record is replaced by its _id, so the existing Id is kept.
+                    _auditRecordTypeCollection.ReplaceOne(Builders<AuditTypeRecord>.Filter.Eq("Id", auditTypeRecord.Id), auditTypeRecord);
+                    TraceLogger.Log(_tracePointInfo, string.Format("Updated record type: id={0}, name={1}, description={2} previously={3}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description, prevDescription));
+                }
             }
-            else if (auditTypeRecord.Description == request.Entry.Description)
+            catch (MongoException e)
             {
-                // yes, but entry is identical
-                TraceLogger.Log(_tracePointInfo, string.Format("Ignored duplicate record type: id={0}, name={1}, description={2}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description));
-            }
-            else
-            {
-                // yes, but description changed. We will update the entry
-                // save previous description for logging
-                string prevDescription = auditTypeRecord.Description;
-                auditTypeRecord.Description = request.Entry.Description;
-                // The record is replaced by its _id, so the existing Id is kept.
-                _auditRecordTypeCollection.ReplaceOne(Builders<AuditTypeRecord>.Filter.Eq("Id", auditTypeRecord.Id), auditTypeRecord);
-                TraceLogger.Log(_tracePointInfo, string.Format("Updated record type: id={0}, name={1}, description={2} previously={3}", auditTypeRecord.Id, auditTypeRecord.ShortName, auditTypeRecord.Description, prevDescription));
+                var error = new Error(ErrorCodes.DatabaseError, e.Message);
+                TraceLogger.Error(error);
+                PublishGenericResponse(request, error);
+                return;
             }
 
             PublishGenericResponse(request);
@@ -411,7 +431,18 @@ namespace NationalInstruments.Skyline.AuditTrail
 
             TraceLogger.Log(_tracePointInfo, string.Format("Received AUDIT_RECORD_TYPE_DELETE (Id='{0}')", request.Id));
 
-            var result = _auditRecordTypeCollection.DeleteOne(Builders<AuditTypeRecord>.Filter.Eq("Id", request.Id));
+            DeleteResult result;
+            try
+            {
+                result = _auditRecordTypeCollection.DeleteOne(Builders<AuditTypeRecord>.Filter.Eq("Id", request.Id));
+            }
+            catch (MongoException e)
+            {
+                var error = new Error(ErrorCodes.DatabaseError, e.Message);
+                TraceLogger.Error(error);
+                PublishResponse(new AuditTypeDeleteResponse(request, error));
+                return;
+            }
 
             // An unknown id deletes nothing and is reported as an error.
             if (result.DeletedCount != 1)
@@ -430,7 +461,18 @@ namespace NationalInstruments.Skyline.AuditTrail
 
             TraceLogger.Log(_tracePointInfo, "Received AUDIT_RECORD_TYPE_LIST");
 
-            var entries = _auditRecordTypeCollection.Find(new MongoDB.Bson.BsonDocument()).ToEnumerable().Cast<AuditTypeEntry>().ToList();
+            List<AuditTypeEntry> entries;
+            try
+            {
+                entries = _auditRecordTypeCollection.Find(new MongoDB.Bson.BsonDocument()).ToEnumerable().Cast<AuditTypeEntry>().ToList();
+            }
+            catch (MongoException e)
+            {
+                var error = new Error(ErrorCodes.DatabaseError, e.Message);
+                TraceLogger.Error(error);
+                PublishGenericResponse(request, error);
+                return;
+            }
 
             var response = new AuditTypeListResponse(request, entries);
             PublishResponse(response);

@@ -1,3 +1,5 @@
+using MongoDB.Bson;
+using MongoDB.Driver;
 using NationalInstruments.Skyline.AuditTrail;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary.AuditTrailMessages;
@@ -9,6 +11,7 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -170,6 +173,19 @@ namespace NationalInstruments.Skyline.AuditTrail.Tests
             Add(Enumerable.Range(0, AuditTrailService.MaxTakeCount + 1).Select(_ => Entry()).ToArray());
             Assert.Equal(1000, Query(take: 5000).Entries.Count);
             Assert.Equal(1000, Query(take: -1).Entries.Count);
+            Assert.Equal(1000, Query(take: 0).Entries.Count);
+        }
+
+        [Fact]
+        public void QueryRepliesErrorOnNegativeSkipAndMalformedRecord()
+        {
+            Start();
+            var request = new AuditQueryRequest { Parameters = new AuditQueryParameters { Originator = _originator }, SkipCount = -1 };
+            Assert.Equal("ArgumentIsInvalid", Send<GenericResponse>(request).Error.Code.Name);
+            var records = (IMongoCollection<AuditRecord>)typeof(AuditTrailService).GetField("_auditRecordCollection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service);
+            records.Database.GetCollection<BsonDocument>("audit_record").InsertOne(new BsonDocument { { "Originator", _originator }, { "Timestamp", "today" } });
+            request.SkipCount = 0;
+            Assert.Equal("DatabaseError", Send<GenericResponse>(request).Error.Code.Name);
         }
 
         [Fact]
