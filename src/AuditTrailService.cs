@@ -226,7 +226,7 @@ namespace NationalInstruments.Skyline.AuditTrail
         /// database error.
         /// totalCount is -1 when the caller asks for no count and 0 on the early return.
         /// </summary>
-        private IEnumerable<AuditEntry> PerformQueryOrderBy(AuditQueryParameters p, int? skip, int? take, bool? calculateTotalCount, out int totalCount)
+        private List<AuditEntry> PerformQueryOrderBy(AuditQueryParameters p, int? skip, int? take, bool? calculateTotalCount, out int totalCount)
         {
             totalCount = 0;
             skip = skip ?? 0;
@@ -363,7 +363,7 @@ namespace NationalInstruments.Skyline.AuditTrail
             var request = message.ToAuditQueryRequest();
 
             // When the query returns null, an error response is published.
-            var results = PerformQueryOrderBy(request.Parameters, request.SkipCount, request.TakeCount, request.CalculateFullCount, out var totalCount)?.ToList();
+            var results = PerformQueryOrderBy(request.Parameters, request.SkipCount, request.TakeCount, request.CalculateFullCount, out var totalCount);
             if (results is null)
             {
                 PublishGenericResponse(request, request.SkipCount < 0 ? new Error(ErrorCodes.ArgumentIsInvalid, "SkipCount") : new Error(ErrorCodes.DatabaseError));
