@@ -386,6 +386,7 @@ namespace NationalInstruments.Skyline.AuditTrail
                 return;
             }
 
+            Error error = null;
             try
             {
                 // does an entry with same short name already exist?
@@ -415,13 +416,11 @@ namespace NationalInstruments.Skyline.AuditTrail
             }
             catch (MongoException e)
             {
-                var error = new Error(ErrorCodes.DatabaseError, e.Message);
+                error = new Error(ErrorCodes.DatabaseError, e.Message);
                 TraceLogger.Error(error);
-                PublishGenericResponse(request, error);
-                return;
             }
 
-            PublishGenericResponse(request);
+            PublishGenericResponse(request, error);
         }
 
         [SuppressMessage("Globalization", "CA1305:Specify IFormatProvider", Justification = "Suppressed to enable code analysis ruleset. Evaluate and potentially fix.")]
