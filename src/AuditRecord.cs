@@ -1,7 +1,6 @@
 using MongoDB.Bson.Serialization.Attributes;
 using NationalInstruments.Skyline.AuditTrail.EventRecordRequests;
 using NationalInstruments.Skyline.SkylineMessageLibrary.AuditTrailMessages;
-using System.Diagnostics.CodeAnalysis;
 
 namespace NationalInstruments.Skyline.AuditTrail
 {

@@ -1,5 +1,4 @@
 using NationalInstruments.Skyline.MessageBus;
-using System.Diagnostics.CodeAnalysis;
 
 namespace NationalInstruments.Skyline.AuditTrail
 {
