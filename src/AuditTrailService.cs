@@ -283,10 +283,8 @@ namespace NationalInstruments.Skyline.AuditTrail
             // opts in.
             if (p.QueryUsingTimestamps)
             {
-                _ = p.TimestampFrom;
-                AddClause(Builders<AuditRecord>.Filter.Gte(q => q.Timestamp, p.TimestampFrom), ref queryFilter);
-                _ = p.TimestampTo;
-                AddClause(Builders<AuditRecord>.Filter.Lte(q => q.Timestamp, p.TimestampTo), ref queryFilter);
+                AddClause(Builders<AuditRecord>.Filter.Gte(record => record.Timestamp, p.TimestampFrom), ref queryFilter);
+                AddClause(Builders<AuditRecord>.Filter.Lte(record => record.Timestamp, p.TimestampTo), ref queryFilter);
             }
 
             // handle query where no filters are created
@@ -296,8 +294,8 @@ namespace NationalInstruments.Skyline.AuditTrail
             take = take ?? MaxTakeCount;
             // A missing take, a take above 1000, a take of 0 (no limit to Limit) or a negative take
             // all become 1000.
-            take = take > MaxTakeCount ? (int?)MaxTakeCount : take;
-            take = take <= 0 ? (int?)MaxTakeCount : take;
+            take = take > MaxTakeCount ? MaxTakeCount : take;
+            take = take <= 0 ? MaxTakeCount : take;
 
             try
             {
@@ -313,14 +311,13 @@ namespace NationalInstruments.Skyline.AuditTrail
                     sortDefinition = Builders<AuditRecord>.Sort.Descending(model => model.Timestamp);
                 }
 
-                var findOptions = new FindOptions();
-                IFindFluent<AuditRecord, AuditRecord> collection = _auditRecordCollection.Find(queryFilter, findOptions).Sort(sortDefinition);
+                var query = _auditRecordCollection.Find(queryFilter, new FindOptions()).Sort(sortDefinition);
                 // The count uses the whole filter and ignores skip and take, so paging UIs can
                 // show the total. A null CalculateFullCount counts by default.
-                totalCount = (calculateTotalCount.GetValueOrDefault(true)) ? (int)collection.CountDocuments() : -1;
+                totalCount = calculateTotalCount.GetValueOrDefault(true) ? (int)query.CountDocuments() : -1;
                 // The records are read here, so a malformed record is caught by the FormatException
                 // handler.
-                return collection.Skip(skip ?? 0).Limit(take).ToEnumerable().Cast<AuditEntry>().ToList();
+                return query.Skip(skip ?? 0).Limit(take).ToEnumerable().Cast<AuditEntry>().ToList();
             }
             catch (FormatException e)
             {
